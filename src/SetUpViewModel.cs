@@ -23,7 +23,7 @@ namespace QuariVio.ViewModel
         /// <summary>
         /// Field initializers read the config once, when the view model is created.
         /// </summary>
-        private string _videoIP1 = Common.GetSetting("VideoIP1");
+        private string _videoIP1 = GetSetting("VideoIP1");
 
         private string _videoIP2 = GetSetting("VideoIP2");
         private string _imagePath = GetSetting("ImagePath");

@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace QuariVio
+{
+    public partial class SetUpWindow : Window
+    {
+        public SetUpWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
