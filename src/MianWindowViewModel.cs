@@ -138,8 +138,8 @@ namespace QuariVio.ViewModel
         {
             // Devices are matched only by their current IP. If no device has one of these
             // addresses, its info stays default and creating that device below fails.
-            string leftCameraIP = "192.168.2.11";  // 设置左相机IP
-            string rightCameraIP = "192.168.3.13"; // 设置右相机IP
+            string leftCameraIP = SetUpViewModel.GetSetting("VideoIP1");  // 设置左相机IP
+            string rightCameraIP = SetUpViewModel.GetSetting("VideoIP2"); // 设置右相机IP
 
             bool isLeftCameraConnected = false;
             bool isRightCameraConnected = false;
@@ -411,36 +411,14 @@ namespace QuariVio.ViewModel
 
                     string guid = Guid.NewGuid().ToString();
 
-                    // Images go to a per-day folder under the program directory.
-                    // File.WriteAllBytes does not create that folder, so a missing folder throws
-                    // and lands in the catch below.
-                    ReaderImagePath_Temp = AppDomain.CurrentDomain.BaseDirectory + @"ImageList\" + DateTime.Now.ToString("yyyy-MM-dd") + @"\" + guid + @".jpeg";
+                    // Images go to a per-day folder under the ImagePath folder, which is relative to
+                    // the program directory unless it is absolute.
+                    ReaderImagePath_Temp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SetUpViewModel.GetSetting("ImagePath"), DateTime.Now.ToString("yyyy-MM-dd"), guid + @".jpeg");
                     string ReaderImagePath_After = "";
-
-
-                    // Inserts only if no row has this goodcode yet. Unread frames all carry "", so
-                    // only the first of them is inserted by this statement.
-                    string InsertSql = @"
-                                IF NOT EXISTS (SELECT 1 FROM SCAN_MIAN WHERE goodcode = @goodcode)
-                                BEGIN
-                                    INSERT INTO SCAN_MIAN (time, goodcode, img, img_after, ex) 
-                                    VALUES (@time, @goodcode, @img, @img_after, @ex)
-                                END";
 
 
                     // ex holds the GUID that ReceiveThreadProcess2 uses to find the row for the
                     // after image.
-                    SqlParameter[] parameters =
-                    {
-                        new SqlParameter("@time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")),
-                        new SqlParameter("@goodcode", readerText_temp),
-                        new SqlParameter("@img",ReaderImagePath_Temp),
-                        new SqlParameter("@img_after",ReaderImagePath_After),
-                        new SqlParameter("@ex",guid)
-                    };
-
-                    GARVOZA.DBUtility.DbHelperSQL.ExecuteSql(InsertSql, parameters);
-
                     SqlParameter[] insertParameters =
                     {
                         new SqlParameter("@time", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")),
@@ -508,7 +486,7 @@ namespace QuariVio.ViewModel
                     // 必须调用主线程更新UI（WPF中需使用Dispatcher）
                     Application.Current.Dispatcher.Invoke(() => { ImageSource2 = Common.BitmapToBitmapSource2(bitmap); });
 
-                    ReaderImagePath_Temp2 = AppDomain.CurrentDomain.BaseDirectory + @"ImageList\" + DateTime.Now.ToString("yyyy-MM-dd") + @"\" + Guid.NewGuid().ToString()+ @".jpeg";                   
+                    ReaderImagePath_Temp2 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SetUpViewModel.GetSetting("ImagePath"), DateTime.Now.ToString("yyyy-MM-dd"), Guid.NewGuid().ToString() + @".jpeg");                   
 
                     
 
@@ -549,10 +527,12 @@ namespace QuariVio.ViewModel
 
         private void SaveBitmapToFile(Bitmap bitmap, string filePath)
         {
-            // Encodes fully in memory first, so no file is created if encoding throws.
+            // Encodes fully in memory first, so no file is created if encoding throws. The day's
+            // folder is created when it is missing.
             using (MemoryStream ms = new MemoryStream())
             {
                 bitmap.Save(ms, ImageFormat.Jpeg);
+                Directory.CreateDirectory(Path.GetDirectoryName(filePath));
                 File.WriteAllBytes(filePath, ms.ToArray());
             }
         }
@@ -572,6 +552,14 @@ namespace QuariVio.ViewModel
                         new SqlParameter("@img_after","imgpath_after"),
                         new SqlParameter("@ex","guid")
                     };
+
+            // Sends a software trigger to m_MyCamera and reads the frame on a pool thread.
+            m_MyCamera.MV_CC_SetCommandValue_NET("TriggerSoftware");
+
+            if (m_bGrabbing)
+            {
+                Task.Run(() => ReceiveThreadProcess());
+            }
         }
         public void TriggerExec_Left()
         {
@@ -815,7 +803,9 @@ namespace QuariVio.ViewModel
         {
             // 从数据库读取可能的条码区域
             GetPossibleRegions();
-            
+            OpenCamera();
+            InitializeModbus();
+            StartPolling();
 
         }
 
