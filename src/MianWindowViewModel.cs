@@ -127,8 +127,16 @@ namespace QuariVio.ViewModel
 
         private void CloseCamera()
         {
+            // Both cameras stop grabbing, so a later trigger reads no frame, and both handles are
+            // closed and destroyed.
+            m_bGrabbing = false;
+            m_bGrabbing2 = false;
+            m_MyCamera.MV_CC_StopGrabbing_NET();
             m_MyCamera.MV_CC_CloseDevice_NET();
             m_MyCamera.MV_CC_DestroyDevice_NET();
+            m_MyCamera2.MV_CC_StopGrabbing_NET();
+            m_MyCamera2.MV_CC_CloseDevice_NET();
+            m_MyCamera2.MV_CC_DestroyDevice_NET();
         }
 
         /// <summary>
@@ -207,7 +215,7 @@ namespace QuariVio.ViewModel
             // ch:创建设备 | en:Create device
             nRet = m_MyCamera.MV_CC_CreateDevice_NET(ref m_stLeftDeviceInfo);
             // Create failures return without a message, and Video1State and Video2State stay
-            // false.
+            // false. If the second create fails, the first camera is closed and destroyed.
             if (nRet != MyCamera.MV_OK)
             {
                 return;
@@ -231,6 +239,8 @@ namespace QuariVio.ViewModel
             nRet = m_MyCamera2.MV_CC_CreateDevice_NET(ref m_stRightDeviceInfo);
             if (nRet != MyCamera.MV_OK)
             {
+                m_MyCamera.MV_CC_CloseDevice_NET();
+                m_MyCamera.MV_CC_DestroyDevice_NET();
                 return;
             }
 

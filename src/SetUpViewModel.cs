@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Data;
 using System.Xml;
 using System.Runtime.CompilerServices;
+using System.Windows;
 using System.Windows.Input;
 
 
@@ -130,7 +131,7 @@ namespace QuariVio.ViewModel
 
         /// <summary>
         /// Keys are written in order. If one throws, later keys are skipped, no restart happens and
-        /// nothing is shown.
+        /// the error is shown.
         /// </summary>
         private void ButtonSave()
         {
@@ -142,8 +143,9 @@ namespace QuariVio.ViewModel
 
                 App.Restart();
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                MessageBox.Show("保存失败: " + ex.Message);
             }
         }
 

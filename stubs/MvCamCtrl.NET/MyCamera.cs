@@ -183,6 +183,12 @@ namespace MvCamCtrl.NET
             return grabbing ? MV_OK : MV_E_CALLORDER;
         }
 
+        public int MV_CC_StopGrabbing_NET()
+        {
+            grabbing = false;
+            return opened ? MV_OK : MV_E_CALLORDER;
+        }
+
         /// <summary>
         /// "TriggerSoftware" on a grabbing camera makes one frame pending.
         /// </summary>
