@@ -156,7 +156,7 @@ namespace QuariVio.ViewModel
             GC.Collect();
             m_stDeviceList.nDeviceNum = 0;
             int nRet = MyCamera.MV_CC_EnumDevices_NET(MyCamera.MV_GIGE_DEVICE | MyCamera.MV_USB_DEVICE, ref m_stDeviceList);
-            if (0 != nRet)
+            if (MyCamera.MV_OK != nRet)
             {
                 MessageBox.Show("MV_CC_EnumDevices_NET 初始化失败: " + nRet.ToString());
                 return;
@@ -724,8 +724,8 @@ namespace QuariVio.ViewModel
                 // Writes 1 to holding register 7 of slave 3. Nothing in this class sets it back to
                 // 0.
                 ushort startAddress = 7;
-                short value = 1;
-                _modbusMaster.WriteSingleRegister(slaveId, startAddress, (ushort)value);
+                ushort value = 1;
+                _modbusMaster.WriteSingleRegister(slaveId, startAddress, value);
             }
             catch (Exception ex)
             {
