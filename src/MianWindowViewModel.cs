@@ -826,12 +826,12 @@ namespace QuariVio.ViewModel
         public void GetPossibleRegions()
         {
             possibleRegions.Clear();
-            DataView sdt4 = GARVOZA.DBUtility.DbHelperSQL.Query("select * from IMAGEINFO").Tables[0].DefaultView;
-            foreach (DataRowView rows in sdt4)
+            DataView imageInfo = GARVOZA.DBUtility.DbHelperSQL.Query("select * from IMAGEINFO").Tables[0].DefaultView;
+            foreach (DataRowView row in imageInfo)
             {
                 // int.Parse throws on a null or non-numeric cell, and that exception escapes the
                 // constructor.
-                possibleRegions.Add(new Rectangle(int.Parse(rows["x"].ToString()), int.Parse(rows["y"].ToString()), int.Parse(rows["width"].ToString()), int.Parse(rows["height"].ToString())));
+                possibleRegions.Add(new Rectangle(int.Parse(row["x"].ToString()), int.Parse(row["y"].ToString()), int.Parse(row["width"].ToString()), int.Parse(row["height"].ToString())));
             }
         }
 

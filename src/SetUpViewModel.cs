@@ -95,8 +95,8 @@ namespace QuariVio.ViewModel
             // worker thread.
             Task.Run(() =>
             {
-                DataView sdt4 = GARVOZA.DBUtility.DbHelperSQL.Query("select * from IMAGEINFO").Tables[0].DefaultView;
-                DgScanMain = Common.ConvertDataViewToObservableCollection<IMAGEINFO>(sdt4);
+                DataView imageInfo = GARVOZA.DBUtility.DbHelperSQL.Query("select * from IMAGEINFO").Tables[0].DefaultView;
+                DgScanMain = Common.ConvertDataViewToObservableCollection<IMAGEINFO>(imageInfo);
             });
         }
 
