@@ -335,7 +335,7 @@ namespace QuariVio.ViewModel
         /// </summary>
         public void ReceiveThreadProcess()
          {
-            // Handles one frame from m_MyCamera: decode, insert rows, queue the GUID, then save
+            // Handles one frame from m_MyCamera: decode, insert its row, queue the GUID, then save
             // the JPEG. The SDK buffer is freed in finally on every path that got a frame.
             MyCamera.MV_FRAME_OUT stFrameOut = new MyCamera.MV_FRAME_OUT();
             // Waits up to 1000 ms for a triggered frame. On timeout or error only the code is
